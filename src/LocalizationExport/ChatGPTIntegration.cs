@@ -11,7 +11,7 @@ namespace Utils.Localization
 {
     public static class ChatGPTIntegration
     {
-        private const string apiUrl = "https://api.openai.com/v1/chat/completions";
+        private static string apiUrl => Environment.GetEnvironmentVariable("OPENAI_API_URL") ?? "https://api.openai.com/v1/chat/completions";
         private const string apiKey = "not-disclosed";
         private const string gptModel = "gpt-4o";
         private const string systemInstructions = "The GPT's primary role is to act as a translator for the indie game 'Rail Route.' It translates English text into various languages, specifically focusing on Chinese (Simplified, Traditional, and Hong Kong SAR China), Czech, Dutch, French, German, Hungarian, Italian, Japanese, Korean, Norwegian, Polish, Portuguese, Russian, Spanish, and Swedish. The GPT should ensure accurate and contextually appropriate translations, adapting game jargon and terminology effectively across these languages. It must avoid misunderstandings and ambiguities in translation, providing seamless localization support for the game. Upon receiving text for translation, it will respond only with the translated text, adding no additional commentary or information.";
