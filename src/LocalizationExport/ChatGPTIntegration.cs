@@ -32,18 +32,21 @@ namespace Utils.Localization
 
             int totalInputTokens = 0;
             int totalOutputTokens = 0;
+            var conversation = new List<OpenAIMessage>();
 
             foreach (string inGameText in inGameTexts)
             {
                 string prompt = $"EN {inGameText}";
-                var (response, inputTokens, outputTokens) = await ProcessPrompt(glossaryInstruction, prompt);
+                var (response, inputTokens, outputTokens) = await ProcessPrompt(glossaryInstruction, prompt, conversation);
+                conversation.Add(new OpenAIMessage("user", prompt));
+                conversation.Add(new OpenAIMessage("assistant", response));
                 Debug.Log(prompt + " " + response);
                 totalInputTokens += inputTokens;
                 totalOutputTokens += outputTokens;
             }
             {
                 string prompt = "VOCABULARY Now return most important and specific glossary terms, both nouns and verbs. The more specific words you identify, the better.\nStick only to words that were in the EN prompts, do not come up with other general terms. \n\nOutput format: term - explanation. One each line. Try to explain short. Never use terms not present in previous prompts";
-                var (response, inputTokens, outputTokens) = await ProcessPrompt(glossaryInstruction, prompt);
+                var (response, inputTokens, outputTokens) = await ProcessPrompt(glossaryInstruction, prompt, conversation);
                 Debug.Log(response);
                 totalInputTokens += inputTokens;
                 totalOutputTokens += outputTokens;
@@ -57,13 +60,12 @@ namespace Utils.Localization
         }
 
 
-        private static async Task<Tuple<string, int, int>> ProcessPrompt(string systemInstruction, string prompt)
+        private static async Task<Tuple<string, int, int>> ProcessPrompt(string systemInstruction, string prompt, List<OpenAIMessage> conversation = null)
         {
             var request = new OpenAIRequest(gptModel, new[]
                 {
                 new OpenAIMessage("system", systemInstruction),
-                new OpenAIMessage("user", prompt)
-            }, 4000);
+            }.Concat(conversation ?? new List<OpenAIMessage>()).Append(new OpenAIMessage("user", prompt)).ToArray(), 4000);
 
 
             string jsonRequest = JsonConvert.SerializeObject(request);
