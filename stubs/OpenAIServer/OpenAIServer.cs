@@ -32,8 +32,7 @@ public static class OpenAIServer
 
     private static void Answer(HttpListenerContext context)
     {
-        object reply = new { error = new { message = $"Unknown path {context.Request.Url.AbsolutePath}" } };
-        context.Response.StatusCode = 404;
+        object reply;
         if (context.Request.HttpMethod == "POST" && context.Request.Url.AbsolutePath == "/v1/chat/completions")
         {
             var messages = JObject.Parse(new StreamReader(context.Request.InputStream).ReadToEnd())["messages"];
@@ -45,7 +44,11 @@ public static class OpenAIServer
                 choices = new[] { new { message = new { role = "assistant", content } } },
                 usage = new { prompt_tokens = promptTokens, completion_tokens = Words(content).Count() }
             };
-            context.Response.StatusCode = 200;
+        }
+        else
+        {
+            reply = new { error = new { message = $"Unknown path {context.Request.Url.AbsolutePath}" } };
+            context.Response.StatusCode = 404;
         }
         byte[] body = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(reply));
         context.Response.ContentType = "application/json";

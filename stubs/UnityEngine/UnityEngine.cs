@@ -47,7 +47,7 @@ namespace UnityEngine.Networking
         private async Task Send()
         {
             using var request = new HttpRequestMessage(new HttpMethod(method), url);
-            request.Content = new ByteArrayContent(uploadHandler?.data ?? new byte[0]);
+            request.Content = new ByteArrayContent(uploadHandler.data);
             foreach (var header in headers)
             {
                 if (!request.Headers.TryAddWithoutValidation(header.Key, header.Value))
