@@ -16,7 +16,12 @@ foreach (string text in texts)
     inputTokens += translation.Item2;
     outputTokens += translation.Item3;
 }
-var (glossary, glossaryInputTokens, glossaryOutputTokens) = await ChatGPTIntegration.ConstructGlossary(texts);
+var glossaryResult = await ChatGPTIntegration.ConstructGlossary(texts);
+if (glossaryResult == null)
+{
+    return 1;
+}
+var (glossary, glossaryInputTokens, glossaryOutputTokens) = glossaryResult;
 glossary.ForEach(Console.WriteLine);
 inputTokens += glossaryInputTokens;
 outputTokens += glossaryOutputTokens;

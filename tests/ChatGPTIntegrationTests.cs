@@ -48,12 +48,14 @@ public class ChatGPTIntegrationTests
     }
 
     [Fact]
-    public async Task ConstructGlossarySendsTheGameTextsWithItsVocabularyPrompt()
+    public async Task ConstructGlossarySendsTheGameTextsWithItsVocabularyPromptOrIsNullWhenARequestFails()
     {
         Environment.SetEnvironmentVariable("OPENAI_API_URL", server + "v1/chat/completions");
         var (glossary, _, _) = await ChatGPTIntegration.ConstructGlossary(new List<string> { "Build a depot", "Upgrade the depot" });
         Assert.Contains("build - used 1 times", glossary);
         Assert.Contains("depot - used 2 times", glossary);
         Assert.Contains("upgrade - used 1 times", glossary);
+        Environment.SetEnvironmentVariable("OPENAI_API_URL", server + "v1/unknown");
+        Assert.Null(await ChatGPTIntegration.ConstructGlossary(new List<string> { "Build a depot" }));
     }
 }

@@ -37,7 +37,12 @@ namespace Utils.Localization
             foreach (string inGameText in inGameTexts)
             {
                 string prompt = $"EN {inGameText}";
-                var (response, inputTokens, outputTokens) = await ProcessPrompt(glossaryInstruction, prompt, conversation);
+                var result = await ProcessPrompt(glossaryInstruction, prompt, conversation);
+                if (result == null)
+                {
+                    return null;
+                }
+                var (response, inputTokens, outputTokens) = result;
                 conversation.Add(new OpenAIMessage("user", prompt));
                 conversation.Add(new OpenAIMessage("assistant", response));
                 Debug.Log(prompt + " " + response);
@@ -46,7 +51,12 @@ namespace Utils.Localization
             }
             {
                 string prompt = "VOCABULARY Now return most important and specific glossary terms, both nouns and verbs. The more specific words you identify, the better.\nStick only to words that were in the EN prompts, do not come up with other general terms. \n\nOutput format: term - explanation. One each line. Try to explain short. Never use terms not present in previous prompts";
-                var (response, inputTokens, outputTokens) = await ProcessPrompt(glossaryInstruction, prompt, conversation);
+                var result = await ProcessPrompt(glossaryInstruction, prompt, conversation);
+                if (result == null)
+                {
+                    return null;
+                }
+                var (response, inputTokens, outputTokens) = result;
                 Debug.Log(response);
                 totalInputTokens += inputTokens;
                 totalOutputTokens += outputTokens;
